@@ -1,0 +1,6 @@
+namespace QuaroTia.Core
+{
+    public class Class1
+    {
+    }
+}

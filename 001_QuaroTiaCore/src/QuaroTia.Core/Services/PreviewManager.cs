@@ -1,0 +1,12 @@
+namespace QuaroTia.Core.Services
+{
+    public enum PreviewStatus
+    {
+        Available,
+        TooLarge,
+        NoDirectAccess,
+        IsFolder,
+        IsAudio,
+        NotAvailable
+    }
+}
