@@ -452,7 +452,7 @@ namespace QuaroTia.Core.Services
         // We walk BACKWARDS from the short entry collecting the Unicode fragments.
         // ══════════════════════════════════════════════════════════════════
 
-        private static string ExtractLFN(byte[] dirData, int entryOffset)
+        internal static string ExtractLFN(byte[] dirData, int entryOffset)
         {
             var lfnParts = new System.Collections.Generic.List<string>();
             int scanPos = entryOffset - 32;
@@ -685,7 +685,7 @@ namespace QuaroTia.Core.Services
             return string.IsNullOrEmpty(ext3) ? base8 : base8 + "." + ext3;
         }
 
-        private static string CleanName(string raw)
+        internal static string CleanName(string raw)
         {
             if (string.IsNullOrEmpty(raw)) return string.Empty;
             var sb = new System.Text.StringBuilder(raw.Length);
@@ -694,10 +694,10 @@ namespace QuaroTia.Core.Services
             return sb.ToString().Trim();
         }
 
-        private static bool IsMediaFile(string ext) =>
+        internal static bool IsMediaFile(string ext) =>
             PhotoExt.Contains(ext) || VideoExt.Contains(ext) || AudioExt.Contains(ext);
 
-        private static string GetFileType(string ext)
+        internal static string GetFileType(string ext)
         {
             if (string.IsNullOrEmpty(ext)) return "Folder";
             if (PhotoExt.Contains(ext)) return "Photo";
@@ -706,7 +706,7 @@ namespace QuaroTia.Core.Services
             return "File";
         }
 
-        private static DateTime FATToDateTime(ushort date, ushort time)
+        internal static DateTime FATToDateTime(ushort date, ushort time)
         {
             try
             {
