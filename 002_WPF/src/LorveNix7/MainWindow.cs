@@ -412,6 +412,29 @@ namespace QuaroTia.UI
             RefreshActionButtonStates();
         }
 
+        // ── View tabs ────────────────────────────────────────────────────────
+
+        private void UpdateViewButtons()
+        {
+            var active = FindResource("ActiveTabBtn") as Style;
+            var inactive = FindResource("InactiveTabBtn") as Style;
+            btnSystemView.Style   = _currentView == "System"   ? active : inactive;
+            btnFileTypeView.Style = _currentView == "FileType" ? active : inactive;
+            btnDeletedView.Style  = _currentView == "Deleted"  ? active : inactive;
+        }
+
+        // System / FileType / Deleted tab: the view's name is the button's Tag
+        private async void ViewTab_Click(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is Button b) || !(b.Tag is string view)) return;
+            _currentView = view;
+            _currentFolderFilter = null;
+            _cachedFiltered.Clear();
+            UpdateViewButtons();
+            await BuildFolderTreeAsync(force: true);
+            ShowGridHint("Select a folder on the left to see its files.");
+        }
+
         // ── Folder Index ─────────────────────────────────────────────────────
 
         // Called via Task.Run — safe to call off the UI thread (synchronous body)
@@ -466,73 +489,19 @@ namespace QuaroTia.UI
 
                 TreeViewItem? rootItem = null;
 
-                // 2a. FileType view — iterate _allFiles by Type; no drive assignment
+                // 2a. FileType view — ALL / type / extension nodes
                 if (view == "FileType")
                 {
-                    var typeGroups = new[] { "Photo", "Video", "Audio" };
-                    var ftRootItem = MkExpander("All Files", _allFiles.Count, root);
-                    ftRootItem.IsExpanded = true;
-                    foreach (var grp in typeGroups)
-                    {
-                        var srcTl = _typeIndex.TryGetValue(grp, out var tidx) ? tidx
-                                  : _allFiles.Where(f => f.Type == grp).ToList();
-                        if (srcTl.Count == 0) continue;
-                        var grpItem = MkExpander(grp + "s", srcTl.Count, grp, tag: "TYPE:" + grp);
-                        ftRootItem.Items.Add(grpItem);
-                    }
-                    rootItem = ftRootItem;
+                    var groups = await System.Threading.Tasks.Task.Run(() => ComputeFileTypeGroups(snap));
+                    rootItem = BuildFileTypeTree(groups, driveRoot);
                 }
                 else
                 {
-                    // 2b. System / Deleted — filter by drive
+                    // 2b. System / Deleted — folder data off the UI thread, tree built on it
+                    bool deleted = view == "Deleted";
                     var folderData = await System.Threading.Tasks.Task.Run(() =>
-                        ComputeFolderData(snap, driveRoot, view == "Deleted"));
-
-                    // 3. Build WPF objects on UI thread
-                    rootItem = MkExpander(root, folderData.TotalFiles, root);
-                    rootItem.IsExpanded = true;
-
-                    if (view == "Deleted" && folderData.LostCount > 0)
-                    {
-                        // Normalize driveRoot same way so key matches the stored folder paths
-                        string rootKey = NormPath(driveRoot);
-                        if (rootKey.Length >= 2 && rootKey[1] == ':' && !rootKey.Contains("\\"))
-                            rootKey += "\\";
-                        string lostPath  = rootKey.EndsWith("\\") ? rootKey + "Lost Files" : rootKey + "\\Lost Files";
-                        var lostItem = new TreeViewItem
-                        {
-                            Header       = "\U0001F512 Lost Files  (" + folderData.LostCount.ToString("N0") + " \u2022 no partition)",
-                            Tag          = "FOLDER:" + lostPath,
-                            ToolTip      = lostPath,
-                            Style        = FindResource("TreeViewItemStyle") as Style,
-                            IsExpanded   = false,
-                            Foreground   = new SolidColorBrush(Color.FromRgb(192, 132, 252))  // fallback; TreeViewItemStyle overrides on hover
-                        };
-                        rootItem.Items.Add(lostItem);
-                    }
-
-                    var stack = new List<KeyValuePair<string, TreeViewItem>>();
-                    stack.Add(new KeyValuePair<string, TreeViewItem>(driveRoot, rootItem));
-
-                    foreach (var node in folderData.Folders)
-                    {
-                        var item = MkExpander(node.Name, node.FileCount, node.Path);
-                        while (stack.Count > 0)
-                        {
-                            string candidate = stack[stack.Count - 1].Key;
-                            // Case-insensitive: folder paths may differ in drive-letter case (d: vs D:\)
-                            bool isAncestor = node.Path.Length > candidate.Length &&
-                                              node.Path.StartsWith(candidate, StringComparison.OrdinalIgnoreCase) &&
-                                              (candidate.EndsWith("\\") || node.Path[candidate.Length] == '\\');
-                            if (isAncestor) break;
-                            stack.RemoveAt(stack.Count - 1);
-                        }
-                        if (stack.Count > 0)
-                            stack[stack.Count - 1].Value.Items.Add(item);
-                        else
-                            rootItem.Items.Add(item);
-                        stack.Add(new KeyValuePair<string, TreeViewItem>(node.Path, item));
-                    }
+                        ComputeFolderData(snap, driveRoot, deleted));
+                    rootItem = BuildFolderTree(folderData, driveRoot, deleted);
                 }
 
                 // 4. Cache the new tree and swap it in

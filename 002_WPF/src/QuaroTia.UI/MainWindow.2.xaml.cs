@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using QuaroTia.Core.Services;
 using QuaroTia.UI.Models;
+using QuaroTia.UI.Windows;
 
 namespace QuaroTia.UI
 {
@@ -58,7 +59,7 @@ namespace QuaroTia.UI
             }
 
             // Progress window
-            var progressWin = new RecoveryProgressWindow { Owner = this };
+            var progressWin = new SaveProgressWindow { Owner = this };
             progressWin.Show();
 
             int recovered = 0, failed = 0, skipped = 0, overwritten = 0;
@@ -66,7 +67,7 @@ namespace QuaroTia.UI
 
             for (int i = 0; i < selected.Count; i++)
             {
-                if (progressWin.IsCancelled) break;
+                if (progressWin.CancelRequested) break;
                 var fe = selected[i];
                 progressWin.UpdateOverall(i, selected.Count, fe.Name);
                 progressWin.UpdatePerFile(0, 100, fe.Name);
@@ -108,11 +109,11 @@ namespace QuaroTia.UI
 
                     var singleFile = new List<RecoverableFile>
                     {
-                        new() { Name=fe.Name, SourcePath=fe.Path, Size=fe.Size, MediaType=fe.Type, IsSelected=true, DriveLetter=_selectedDrive! }
+                        new() { Name=fe.Name, SourcePath=fe.Path, Size=fe.Size, MediaType=fe.Type, IsSelected=true, DriveLetter=_selectedDrive!, FirstCluster=fe.FirstCluster, FileSystem=fe.FileSystem }
                     };
 
                     var progress = new Progress<RecoveryProgress>(rp =>
-                        Dispatcher.Invoke(() => progressWin.UpdatePerFile(rp.FilesRecovered, 1, fe.Name, rp.Percent)));
+                        Dispatcher.Invoke(() => progressWin.UpdatePerFile(rp.RecoveredCount, 1, fe.Name, rp.Percent)));
 
                     using var cts = new CancellationTokenSource();
                     var result = await _recoveryService.RecoverFilesAsync(singleFile, destDir, progress, cts.Token);
@@ -569,6 +570,70 @@ namespace QuaroTia.UI
             if (dgFiles.Visibility == Visibility.Visible)
                 dgFiles.Items.Refresh();
             TriggerCountUpdate();
+        }
+
+        private void ClearAll_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (var fe in _allFiles.Where(f => !f.IsDirectory))
+                fe.IsSelected = false;
+            SetAllCheckboxes(tvFolders, false);
+            if (dgFiles.Visibility == Visibility.Visible)
+                dgFiles.Items.Refresh();
+            TriggerCountUpdate();
+        }
+
+        private void Search_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            _searchDebounce?.Stop();
+            _searchDebounce?.Start();
+        }
+
+        // ── Selection count (debounced) ──
+        private void TriggerCountUpdate()
+        {
+            _countDebounce?.Stop();
+            _countDebounce?.Start();
+        }
+
+        private void DoUpdateFileCount()
+        {
+            var selected = _allFiles.Where(f => f.IsSelected && !f.IsDirectory).ToList();
+            if (lblSelectedCount != null)
+                lblSelectedCount.Text = selected.Count > 0
+                    ? $"{selected.Count:N0} files selected ({FormatSize(selected.Sum(f => f.Size))})"
+                    : "";
+            RefreshActionButtonStates();
+        }
+
+        // ── Paging ──
+        private void UpdatePagination()
+        {
+            if (lblPageInfo != null) lblPageInfo.Text = $"Page {_currentPage} of {_totalPages}";
+            if (btnPrevPage != null) btnPrevPage.IsEnabled = _currentPage > 1;
+            if (btnNextPage != null) btnNextPage.IsEnabled = _currentPage < _totalPages;
+        }
+
+        private void PrevPage_Click(object sender, RoutedEventArgs e)
+        {
+            if (_currentPage <= 1) return;
+            _currentPage--;
+            RefreshFileList();
+        }
+
+        private void NextPage_Click(object sender, RoutedEventArgs e)
+        {
+            if (_currentPage >= _totalPages) return;
+            _currentPage++;
+            RefreshFileList();
+        }
+
+        private static T FindAncestor<T>(DependencyObject current) where T : DependencyObject
+        {
+            while (current != null && !(current is T))
+                current = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(current)
+                    : LogicalTreeHelper.GetParent(current);
+            return current as T;
         }
     }
 }

@@ -400,7 +400,7 @@ public partial class MainWindow
         // Update the parent Photo/Video/Audio node's tri-state — cheap, no DataGrid churn.
         var extNode = FindTreeNodeByTag(tvFolders, tag);
         if (extNode != null &&
-            System.Windows.Media.VisualTreeHelper.GetParent(extNode) is TreeViewItem parentNode &&
+            ItemsControl.ItemsControlFromItemContainer(extNode) is TreeViewItem parentNode &&
             parentNode.Tag is string parentTag &&
             parentTag.StartsWith("__TYPE__"))
         {
@@ -807,5 +807,33 @@ public partial class MainWindow
         if (lblEmptyGrid != null)
             lblEmptyGrid.Visibility = Visibility.Collapsed;
         dgFiles.Visibility    = Visibility.Visible;
+    }
+    // ── Tree data computed off the UI thread ──────────────────────────
+    private sealed class TypeGroup
+    {
+        public string Type;
+        public int Count;
+        public List<ExtGroup> Exts = new List<ExtGroup>();
+    }
+
+    private sealed class ExtGroup
+    {
+        public string Ext;
+        public int Count;
+    }
+
+    private sealed class TreeData
+    {
+        public List<FolderNode> Folders;
+        public int TotalFiles;
+        public int LostCount;
+    }
+
+    private sealed class FolderNode
+    {
+        public string Path;
+        public string Name;
+        public int FileCount;
+        public int Depth;
     }
 }

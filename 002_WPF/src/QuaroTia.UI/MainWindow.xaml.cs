@@ -252,6 +252,11 @@ namespace QuaroTia.UI
 
         #region Preview Engine
 
+        // The extensions the core's scan services call Photo, Video and Audio
+        private static HashSet<string> ImgExts => BasicScanService.PhotoExts;
+        private static HashSet<string> VidExts => BasicScanService.VideoExts;
+        private static HashSet<string> AudExts => BasicScanService.AudioExts;
+
         private void HideAllPreviews()
         {
             previewEmpty.Visibility = Visibility.Collapsed;
@@ -357,7 +362,7 @@ namespace QuaroTia.UI
                     var req = new PreviewRequest { Path = file.Path, Name = file.Name, Type = "Photo", Size = file.Size };
                     var res = await Task.Run(() => _previewService.GetPreview(req, null));
 
-                    if (res.Status == PreviewStatus.OK && res.ImageData != null)
+                    if (res.Status == PreviewStatus.Available && res.ImageData != null)
                     {
                         bmp = await Task.Run(() =>
                         {
@@ -396,7 +401,7 @@ namespace QuaroTia.UI
                 {
                     var req = new PreviewRequest { Path = file.Path, Name = file.Name, Type = "Video", Size = file.Size };
                     var res = await Task.Run(() => _previewService.GetPreview(req, null));
-                    if (res.Status == PreviewStatus.OK && !string.IsNullOrEmpty(res.TempVideoPath))
+                    if (res.Status == PreviewStatus.Available && !string.IsNullOrEmpty(res.TempVideoPath))
                     {
                         previewMediaPanel.Visibility = Visibility.Visible;
                         previewMedia.Source = new Uri(res.TempVideoPath);

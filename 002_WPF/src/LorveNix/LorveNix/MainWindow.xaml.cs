@@ -406,6 +406,7 @@ namespace QuaroTia.UI
                     _availableDrives.Add(d);
 
                 lbDrives.ItemsSource = _availableDrives;
+                cbDestinationDrive.ItemsSource = _availableDrives;
                 if (_availableDrives.Count > 0)
                     lbDrives.SelectedIndex = 0;
             }
@@ -425,6 +426,30 @@ namespace QuaroTia.UI
             SetStatus($"Selected: {d.DisplayName} — ready to scan");
             if (btnNext != null) btnNext.IsEnabled = true;
         }
+
+        // Step 3: recovered files go to the root of the chosen destination drive
+        private void DestinationDrive_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!(cbDestinationDrive.SelectedItem is DriveEntry d)) return;
+            _destinationPath = d.Letter + "\\";
+            SetStatus($"Destination: {d.DisplayName}");
+        }
+
+        private void SetStatus(string message)
+        {
+            if (lblStatus != null) lblStatus.Text = message;
+        }
+
+        private void UpdateLicenseUI()
+        {
+            if (lblLicense != null)
+                lblLicense.Text = _license.IsLicensed ? "✔ Licensed" : "Demo mode — saving recovered files needs a licence";
+        }
+
+        // Path key of every index and tree node: '/' → '\', no trailing '\' ("E:\" → "E:")
+        private static string NormPath(string path) => (path ?? "").Replace('/', '\\').TrimEnd('\\');
+
+        private static string FormatSize(long bytes) => DriveEntry.FormatSize(bytes);
 
         private void ScanModeChanged(object sender, RoutedEventArgs e)
         {

@@ -12,7 +12,7 @@ namespace QuaroTia.Core.Services
     {
         public event Action<ScanResult> FileFound;
         private const int MAX_FILES = 500000;
-        private static readonly HashSet<string> PhotoExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        public static readonly HashSet<string> PhotoExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".tiff", ".tif", ".webp",
             ".heic", ".heif", ".raw", ".cr2", ".cr3", ".nef", ".nrw", ".arw",
@@ -22,14 +22,14 @@ namespace QuaroTia.Core.Services
             ".ppm", ".ico", ".cur", ".tga", ".pcx", ".pct", ".psd", ".xcf",
             ".cdr", ".eps", ".ai", ".svg"
         };
-        private static readonly HashSet<string> VideoExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        public static readonly HashSet<string> VideoExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ".mp4", ".mov", ".avi", ".mkv", ".wmv", ".flv", ".webm", ".m4v",
             ".3gp", ".3g2", ".mts", ".m2ts", ".ts", ".mpg", ".mpeg", ".vob",
             ".divx", ".xvid", ".rm", ".rmvb", ".asf", ".dv", ".f4v", ".m2v",
             ".ogv", ".hevc", ".h264", ".h265", ".mxf", ".roq"
         };
-        private static readonly HashSet<string> AudioExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        public static readonly HashSet<string> AudioExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ".mp3", ".wav", ".aac", ".flac", ".ogg", ".m4a", ".wma", ".aiff",
             ".opus", ".ape", ".alac", ".ra", ".mid", ".midi", ".amr", ".ac3",

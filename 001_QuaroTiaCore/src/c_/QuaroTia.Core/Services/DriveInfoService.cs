@@ -37,7 +37,7 @@ namespace QuaroTia.Core.Services
         public string DisplayName => $"{Letter} ({Label}) - {FormatSize(SizeBytes)} - {FileSystem}";
         public string SizeDisplay => FormatSize(SizeBytes);
         public string DriveType => Type;
-        private string FormatSize(long bytes)
+        public static string FormatSize(long bytes)
         {
             string[] sizes = { "B", "KB", "MB", "GB", "TB" };
             int order = 0;

@@ -13,6 +13,9 @@ namespace QuaroTia.UI.Windows
         private bool _isClosed;
         public bool CancelRequested => _cancelRequested;
 
+        /// <summary>An "…all" answer to AskOverwrite that holds for the rest of this save.</summary>
+        public OverwriteChoice RememberedChoice { get; set; } = OverwriteChoice.None;
+
         public SaveProgressWindow()
         {
             InitializeComponent();
@@ -97,6 +100,52 @@ namespace QuaroTia.UI.Windows
             });
         }
 
+        /// <summary>Show which of the ticked files is being saved.</summary>
+        public void UpdateOverall(int index, int total, string name)
+        {
+            if (_isClosed) return;
+            int pct = total > 0 ? index * 100 / total : 0;
+            TxtFileCounter.Text = $"File {index + 1} of {total}";
+            MainProgressBar.Value = pct;
+            TxtPercent.Text = $"{pct}%";
+            TxtCurrentFile.Text = name ?? "";
+        }
+
+        /// <summary>Progress within the current file: percent, or else done of total.</summary>
+        public void UpdatePerFile(int done, int total, string name, int percent = -1)
+        {
+            if (_isClosed) return;
+            FileProgressBar.Value = percent >= 0 ? percent : done * 100.0 / Math.Max(1, total);
+            TxtCurrentFile.Text = name ?? "";
+        }
+
+        /// <summary>Ask what to do with a file that already exists at the destination.</summary>
+        public OverwriteChoice AskOverwrite(string name)
+        {
+            var choice = OverwriteChoice.Cancel;
+            var dlg = new Window
+            {
+                Title = "File already exists", Owner = this, SizeToContent = SizeToContent.WidthAndHeight,
+                ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner
+            };
+            var buttons = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
+            foreach (var (label, value) in new[] {
+                ("Overwrite", OverwriteChoice.Overwrite), ("Overwrite all", OverwriteChoice.OverwriteAll),
+                ("Skip", OverwriteChoice.Skip), ("Skip all", OverwriteChoice.SkipAll),
+                ("Rename", OverwriteChoice.Rename), ("Cancel", OverwriteChoice.Cancel) })
+            {
+                var btn = new Button { Content = label, MinWidth = 90, Margin = new Thickness(0, 0, 6, 0) };
+                btn.Click += (s, e) => { choice = value; dlg.Close(); };
+                buttons.Children.Add(btn);
+            }
+            var stack = new StackPanel { Margin = new Thickness(20) };
+            stack.Children.Add(new TextBlock { Text = $"\"{name}\" already exists in the destination folder.", TextWrapping = TextWrapping.Wrap, MaxWidth = 560 });
+            stack.Children.Add(buttons);
+            dlg.Content = stack;
+            dlg.ShowDialog();
+            return choice;
+        }
+
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ButtonState == MouseButtonState.Pressed && !_isClosed)
@@ -163,4 +212,6 @@ namespace QuaroTia.UI.Windows
             base.OnClosed(e);
         }
     }
+
+    public enum OverwriteChoice { None, Overwrite, OverwriteAll, Skip, SkipAll, Rename, Cancel }
 }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace QuaroTia.UI
+{
+    public partial class App : Application
+    {
+    }
+}
