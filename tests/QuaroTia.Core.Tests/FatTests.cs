@@ -94,11 +94,35 @@ namespace QuaroTia.Core.Tests
         }
 
         [Fact]
-        public void RefusesFat32Volume()
+        public void ReportsDeletedFolderAndWalksIntoIt()
+        {
+            string dir = Volumes.NewDir();
+            string image = Volumes.MakeFat(dir, 16, 20000);
+            byte[] photo = Volumes.Jpeg(5000, 5);
+            Volumes.Run("mmd", "-i", image, "::/Old Holidays");
+            Volumes.Copy(image, Volumes.WriteHost(dir, "p.jpg", photo), "::/Old Holidays/Trip Photo.jpg");
+            Volumes.Run("mdeltree", "-i", image, "::/Old Holidays");
+            Volumes.Serve('L', image);
+
+            using var parser = new FAT1216Parser();
+            Assert.True(parser.Open("L"));
+            var results = parser.FindDeletedFiles("L", null, default);
+
+            var folder = Assert.Single(results, r => r.IsDirectory);
+            Assert.Equal(("Old Holidays", "Folder", "\\Old Holidays"), (folder.Name, folder.Type, folder.FullPath));
+            var file = Assert.Single(results, r => !r.IsDirectory);
+            Assert.Equal(("\\Old Holidays", "\\Old Holidays\\Trip Photo.jpg"), (file.FolderPath, file.FullPath));
+            Assert.Equal(photo, parser.RecoverFile(file.FirstCluster, (uint)file.Size));
+        }
+
+        [Fact]
+        public void RefusesFat32VolumeAndMissingDrive()
         {
             Volumes.Serve('J', Volumes.MakeFat(Volumes.NewDir(), 32, 40000, "-s", "1"));
             using var parser = new FAT1216Parser();
             Assert.False(parser.Open("J"));
+            using var missing = new FAT1216Parser();
+            Assert.False(missing.Open("Q:\\"));
         }
     }
 }

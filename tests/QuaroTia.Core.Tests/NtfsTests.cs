@@ -26,14 +26,19 @@ namespace QuaroTia.Core.Tests
                 Directory.CreateDirectory(folder);
                 foreach (var p in photos) File.WriteAllBytes(Path.Combine(folder, p.Key), p.Value);
                 File.WriteAllBytes(Path.Combine(folder, "kept.jpg"), Volumes.Jpeg(3000, 9));
+                Directory.CreateDirectory(Path.Combine(mount, "Photos", "Gone"));
                 Volumes.Run("sync");
                 foreach (var p in photos) File.Delete(Path.Combine(folder, p.Key));
+                Directory.Delete(Path.Combine(mount, "Photos", "Gone"));
             }
             finally { Volumes.Run("umount", mount); }
             Volumes.Serve('N', image);
 
             var found = NTFSParser.ParseMFTForDeletedFiles("N:\\", null, default);
             Assert.DoesNotContain(found, r => r.Name == "kept.jpg");
+            var gone = Assert.Single(found, r => r.IsDirectory);
+            Assert.Equal(("Gone", "Folder"), (gone.Name, gone.Type));
+            Assert.EndsWith("]Photos\\Gone", gone.FullPath);
             var files = new List<RecoverableFile>();
             foreach (var p in photos)
             {
