@@ -5,41 +5,13 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using QuaroTia.Core.Models;
+using static QuaroTia.Core.Services.FAT32Parser;
 
 namespace QuaroTia.Core.Services
 {
     public class FAT1216Parser : IDisposable
     {
-        // ══════════════════════════════════════════════════════════════════
-        // Win32 P/Invoke
-        // ══════════════════════════════════════════════════════════════════
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern IntPtr CreateFile(
-            string lpFileName, uint dwDesiredAccess, uint dwShareMode,
-            IntPtr lpSecurityAttributes, uint dwCreationDisposition,
-            uint dwFlagsAndAttributes, IntPtr hTemplateFile);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool ReadFile(
-            IntPtr hFile, byte[] lpBuffer, uint nNumberOfBytesToRead,
-            out uint lpNumberOfBytesRead, IntPtr lpOverlapped);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool SetFilePointerEx(
-            IntPtr hFile, long liDistanceToMove,
-            out long lpNewFilePointer, uint dwMoveMethod);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr hObject);
-
-        private const uint GENERIC_READ = 0x80000000u;
-        private const uint FILE_SHARE_READ = 0x00000001u;
-        private const uint FILE_SHARE_WRITE = 0x00000002u;
-        private const uint OPEN_EXISTING = 0x00000003u;
-        private const uint FILE_FLAG_NO_BUFFERING = 0x20000000u;
-
-        private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+        // Volume access goes through FAT32Parser's kernel32 calls and aligned reads
 
         private const byte ATTR_DIRECTORY = 0x10;
         private const byte ATTR_VOLUME_ID = 0x08;
@@ -367,26 +339,7 @@ namespace QuaroTia.Core.Services
         private byte[] ReadClusterData(uint cluster)
             => ReadRawBytes(_dataStartByte + (long)(cluster - 2) * _bytesPerCluster, _bytesPerCluster);
 
-        private byte[] ReadRawBytes(long byteOffset, uint count)
-        {
-            try
-            {
-                // Align to 512-byte boundary (required by FILE_FLAG_NO_BUFFERING)
-                long alignedOffset = (byteOffset / 512) * 512;
-                uint intraOffset = (uint)(byteOffset - alignedOffset);
-                uint alignedCount = ((count + intraOffset + 511) / 512) * 512;
-                byte[] raw = new byte[alignedCount];
-
-                if (!SetFilePointerEx(_hDisk, alignedOffset, out _, 0)) return null;
-                if (!ReadFile(_hDisk, raw, alignedCount, out uint rd, IntPtr.Zero)) return null;
-                if (rd < intraOffset + count) return null;
-
-                byte[] result = new byte[count];
-                Buffer.BlockCopy(raw, (int)intraOffset, result, 0, (int)count);
-                return result;
-            }
-            catch { return null; }
-        }
+        private byte[] ReadRawBytes(long byteOffset, uint count) => FAT32Parser.ReadRawBytes(_hDisk, byteOffset, count);
 
         private uint GetNextCluster(uint cluster)
             => cluster < (uint)_fat.Length ? _fat[cluster] : 0x0FFFFFFF;

@@ -14,31 +14,31 @@ namespace QuaroTia.Core.Services
         // ══════════════════════════════════════════════════════════════════
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern IntPtr CreateFile(
+        internal static extern IntPtr CreateFile(
             string lpFileName, uint dwDesiredAccess, uint dwShareMode,
             IntPtr lpSecurityAttributes, uint dwCreationDisposition,
             uint dwFlagsAndAttributes, IntPtr hTemplateFile);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool ReadFile(
+        internal static extern bool ReadFile(
             IntPtr hFile, byte[] lpBuffer, uint nNumberOfBytesToRead,
             out uint lpNumberOfBytesRead, IntPtr lpOverlapped);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool SetFilePointerEx(
+        internal static extern bool SetFilePointerEx(
             IntPtr hFile, long liDistanceToMove,
             out long lpNewFilePointer, uint dwMoveMethod);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr hObject);
+        internal static extern bool CloseHandle(IntPtr hObject);
 
-        private const uint GENERIC_READ = 0x80000000u;
-        private const uint FILE_SHARE_READ = 0x00000001u;
-        private const uint FILE_SHARE_WRITE = 0x00000002u;
-        private const uint OPEN_EXISTING = 0x00000003u;
-        private const uint FILE_FLAG_NO_BUFFERING = 0x20000000u;
+        internal const uint GENERIC_READ = 0x80000000u;
+        internal const uint FILE_SHARE_READ = 0x00000001u;
+        internal const uint FILE_SHARE_WRITE = 0x00000002u;
+        internal const uint OPEN_EXISTING = 0x00000003u;
+        internal const uint FILE_FLAG_NO_BUFFERING = 0x20000000u;
 
-        private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+        internal static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
         // FAT directory entry attributes
         private const byte ATTR_DIRECTORY = 0x10;
@@ -638,7 +638,9 @@ namespace QuaroTia.Core.Services
         private byte[] ReadSectorBytes(long sectorNumber, uint byteCount)
             => ReadRawBytes(sectorNumber * _bpb.BytesPerSector, byteCount);
 
-        private byte[] ReadRawBytes(long byteOffset, uint count)
+        private byte[] ReadRawBytes(long byteOffset, uint count) => ReadRawBytes(_hDisk, byteOffset, count);
+
+        internal static byte[] ReadRawBytes(IntPtr hDisk, long byteOffset, uint count)
         {
             try
             {
@@ -649,8 +651,8 @@ namespace QuaroTia.Core.Services
                 uint alignedCount = ((count + intraOffset + 511) / 512) * 512;
                 byte[] raw = new byte[alignedCount];
 
-                if (!SetFilePointerEx(_hDisk, alignedOffset, out _, 0)) return null;
-                if (!ReadFile(_hDisk, raw, alignedCount, out uint rd, IntPtr.Zero)) return null;
+                if (!SetFilePointerEx(hDisk, alignedOffset, out _, 0)) return null;
+                if (!ReadFile(hDisk, raw, alignedCount, out uint rd, IntPtr.Zero)) return null;
                 if (rd < intraOffset + count) return null;
 
                 byte[] result = new byte[count];

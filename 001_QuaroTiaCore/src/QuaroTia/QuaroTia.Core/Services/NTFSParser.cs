@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using QuaroTia.Core.Models;
+using static QuaroTia.Core.Services.FAT32Parser;
 
 namespace QuaroTia.Core.Services
 {
@@ -15,35 +16,7 @@ namespace QuaroTia.Core.Services
     /// </summary>
     public static class NTFSParser
     {
-        // ══════════════════════════════════════════════════════════════════
-        // Win32 P/Invoke
-        // ══════════════════════════════════════════════════════════════════
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern IntPtr CreateFile(
-            string lpFileName, uint dwDesiredAccess, uint dwShareMode,
-            IntPtr lpSecurityAttributes, uint dwCreationDisposition,
-            uint dwFlagsAndAttributes, IntPtr hTemplateFile);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool ReadFile(
-            IntPtr hFile, byte[] lpBuffer, uint nNumberOfBytesToRead,
-            out uint lpNumberOfBytesRead, IntPtr lpOverlapped);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool SetFilePointerEx(
-            IntPtr hFile, long liDistanceToMove,
-            out long lpNewFilePointer, uint dwMoveMethod);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr hObject);
-
-        private const uint GENERIC_READ = 0x80000000u;
-        private const uint FILE_SHARE_READ = 0x00000001u;
-        private const uint FILE_SHARE_WRITE = 0x00000002u;
-        private const uint OPEN_EXISTING = 0x00000003u;
-        private const uint FILE_FLAG_NO_BUFFERING = 0x20000000u;
-        private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+        // Volume access goes through FAT32Parser's kernel32 calls and aligned reads
 
         private const uint ATTR_FILE_NAME = 0x30;
         private const uint ATTR_DATA = 0x80;
@@ -387,27 +360,7 @@ namespace QuaroTia.Core.Services
                 return -1;
             }
 
-            public byte[] Read(long byteOffset, int count)
-            {
-                try
-                {
-                    // Align to 512-byte boundary (required by FILE_FLAG_NO_BUFFERING)
-                    long aligned = (byteOffset / 512) * 512;
-                    int lead = (int)(byteOffset - aligned);
-                    int alignedCount = ((count + lead + 511) / 512) * 512;
-                    byte[] raw = new byte[alignedCount];
-
-                    if (!SetFilePointerEx(_hDisk, aligned, out _, 0)) return null;
-                    if (!ReadFile(_hDisk, raw, (uint)alignedCount, out uint rd, IntPtr.Zero)) return null;
-                    if (rd < lead + count) return null;
-                    if (lead == 0 && alignedCount == count) return raw;
-
-                    byte[] result = new byte[count];
-                    Buffer.BlockCopy(raw, lead, result, 0, count);
-                    return result;
-                }
-                catch { return null; }
-            }
+            public byte[] Read(long byteOffset, int count) => ReadRawBytes(_hDisk, byteOffset, (uint)count);
 
             public void Dispose()
             {
