@@ -27,7 +27,6 @@ namespace QuaroTia.Core.Services
 
         private IntPtr _hDisk = INVALID_HANDLE_VALUE;
         private bool _isValid;
-        private ushort _bytesPerSector;
         private uint _bytesPerCluster;
         private long _rootDirStartByte;
         private uint _rootDirBytes;
@@ -36,7 +35,7 @@ namespace QuaroTia.Core.Services
         private uint _maxValidCluster;
         private string _driveLetter;
 
-        public string FileSystemType { get; private set; } = "FAT16";
+        private string _fileSystem = "FAT16";
 
         // ══════════════════════════════════════════════════════════════════
         // Open / Close
@@ -64,7 +63,7 @@ namespace QuaroTia.Core.Services
                     return false;
                 }
 
-                _bytesPerSector = BitConverter.ToUInt16(boot, 11);
+                ushort bytesPerSector = BitConverter.ToUInt16(boot, 11);
                 byte sectorsPerCluster = boot[13];
                 ushort reservedSectors = BitConverter.ToUInt16(boot, 14);
                 byte numberOfFATs = boot[16];
@@ -74,18 +73,18 @@ namespace QuaroTia.Core.Services
                 ushort sectorsPerFAT = BitConverter.ToUInt16(boot, 22);
 
                 // FAT32 keeps a zero 16-bit FAT size and no fixed root directory
-                if (_bytesPerSector == 0 || sectorsPerCluster == 0 || sectorsPerFAT == 0 || rootEntryCount == 0)
+                if (bytesPerSector == 0 || sectorsPerCluster == 0 || sectorsPerFAT == 0 || rootEntryCount == 0)
                 {
                     Log("Not a FAT12/FAT16 volume");
                     return false;
                 }
 
-                _bytesPerCluster = (uint)_bytesPerSector * sectorsPerCluster;
+                _bytesPerCluster = (uint)bytesPerSector * sectorsPerCluster;
                 _rootDirBytes = (uint)rootEntryCount * 32;
-                uint rootDirSectors = (_rootDirBytes + _bytesPerSector - 1u) / _bytesPerSector;
-                long fatStartByte = (long)reservedSectors * _bytesPerSector;
-                _rootDirStartByte = fatStartByte + (long)numberOfFATs * sectorsPerFAT * _bytesPerSector;
-                _dataStartByte = _rootDirStartByte + (long)rootDirSectors * _bytesPerSector;
+                uint rootDirSectors = (_rootDirBytes + bytesPerSector - 1u) / bytesPerSector;
+                long fatStartByte = (long)reservedSectors * bytesPerSector;
+                _rootDirStartByte = fatStartByte + (long)numberOfFATs * sectorsPerFAT * bytesPerSector;
+                _dataStartByte = _rootDirStartByte + (long)rootDirSectors * bytesPerSector;
 
                 uint dataSectors = totalSectors - reservedSectors - (uint)numberOfFATs * sectorsPerFAT - rootDirSectors;
                 uint totalClusters = dataSectors / sectorsPerCluster;
@@ -94,14 +93,14 @@ namespace QuaroTia.Core.Services
                     Log("Cluster count says FAT32");
                     return false;
                 }
-                FileSystemType = totalClusters < 4085 ? "FAT12" : "FAT16";
+                _fileSystem = totalClusters < 4085 ? "FAT12" : "FAT16";
                 _maxValidCluster = totalClusters + 2;
 
-                LoadFAT(fatStartByte, (uint)sectorsPerFAT * _bytesPerSector);
+                LoadFAT(fatStartByte, (uint)sectorsPerFAT * bytesPerSector);
 
                 _driveLetter = letter;
                 _isValid = true;
-                Log($"Opened {driveLetter} — {FileSystemType} bpc={_bytesPerCluster} clusters={totalClusters}");
+                Log($"Opened {driveLetter} — {_fileSystem} bpc={_bytesPerCluster} clusters={totalClusters}");
                 return true;
             }
             catch (Exception ex)
@@ -116,7 +115,7 @@ namespace QuaroTia.Core.Services
             byte[] raw = ReadRawBytes(fatStartByte, fatBytes);
             if (raw == null) return;
 
-            bool fat12 = FileSystemType == "FAT12";
+            bool fat12 = _fileSystem == "FAT12";
             uint entries = Math.Min(_maxValidCluster, fat12 ? (uint)(raw.Length * 2 / 3) : (uint)(raw.Length / 2));
             _fat = new uint[entries];
             for (uint n = 0; n < entries; n++)
@@ -158,14 +157,14 @@ namespace QuaroTia.Core.Services
             }
             catch (Exception ex) { Log("Scan error: " + ex.Message); }
 
-            Report(progress, 100, $"{FileSystemType}: {results.Count} deleted entries found", results.Count);
+            Report(progress, 100, $"{_fileSystem}: {results.Count} deleted entries found", results.Count);
             return results;
         }
 
         private void ProcessDirBuffer(byte[] dirData, string path, List<ScanResult> results, HashSet<uint> visited,
             IProgress<ScanProgressInfo> progress, CancellationToken ct, bool deletedContext)
         {
-            Report(progress, 0, $"{FileSystemType}: {path}", results.Count);
+            Report(progress, 0, $"{_fileSystem}: {path}", results.Count);
 
             for (int off = 0; off + 32 <= dirData.Length; off += 32)
             {
@@ -227,7 +226,7 @@ namespace QuaroTia.Core.Services
                     Status = integrity >= 80 ? "Deleted - Recoverable" :
                              integrity >= 40 ? "Deleted - Partially Recoverable" : "Deleted - Overwritten",
                     IntegrityScore = integrity,
-                    FileSystem = FileSystemType,
+                    FileSystem = _fileSystem,
                     FirstCluster = cluster,
                     IsDirectory = isDir,
                     FolderPath = path.TrimEnd('\\'),
@@ -347,7 +346,7 @@ namespace QuaroTia.Core.Services
         private static void Report(IProgress<ScanProgressInfo> p, int pct, string phase, int found)
             => p?.Report(new ScanProgressInfo { Percent = pct, Phase = phase, FilesFound = found });
 
-        private void Log(string msg) => Debug.WriteLine($"[{FileSystemType}] " + msg);
+        private void Log(string msg) => Debug.WriteLine($"[{_fileSystem}] " + msg);
 
         public void Dispose()
         {
