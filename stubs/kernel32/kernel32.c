@@ -3,7 +3,9 @@
  * (CreateFile, ReadFile, SetFilePointerEx, GetFileSizeEx, CloseHandle).
  * Not Windows: on Linux "\\.\X:" opens, read-only, the disk image file named by the
  * environment variable QUAROTIA_VOLUME_X (X the drive letter, upper case); any other
- * name, or no such variable, gives INVALID_HANDLE_VALUE (-1). Reads are real reads.
+ * name, or no such variable, gives INVALID_HANDLE_VALUE (-1). Reads are real reads, and,
+ * as on a Windows volume handle, ReadFile fails (FALSE, 0 bytes read) unless the count and
+ * the current file position are whole 512-byte sectors.
  * Built as libkernel32.dll.so beside the test assembly, where .NET's DllImport finds it.
  */
 #include <fcntl.h>
@@ -35,6 +37,10 @@ intptr_t CreateFile(const uint16_t *name, uint32_t access, uint32_t share, void 
 BOOL ReadFile(intptr_t handle, void *buffer, uint32_t count, uint32_t *read_count, void *overlapped)
 {
     uint32_t done = 0;
+    if (count % 512 != 0 || lseek((int)handle, 0, SEEK_CUR) % 512 != 0) {
+        if (read_count) *read_count = 0;
+        return 0;
+    }
     while (done < count) {
         ssize_t n = read((int)handle, (char *)buffer + done, count - done);
         if (n < 0) {
