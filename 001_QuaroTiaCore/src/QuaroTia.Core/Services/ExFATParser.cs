@@ -266,16 +266,15 @@ namespace QuaroTia.Core.Services
                 {
                     long remaining = toRead - outPos;
                     long chunk = Math.Min(_bytesPerCluster, remaining);
-                    SeekToCluster(cluster);
-                    var buf = new byte[chunk];
-                    ReadFile(_hDisk, buf, (uint)chunk, out var read, IntPtr.Zero);
-                    if (read == 0) break;
-                    Buffer.BlockCopy(buf, 0, result, (int)outPos, (int)read);
-                    outPos += read;
+                    var buf = FAT32Parser.ReadRawBytes(_hDisk, ClusterOffset(cluster), (uint)chunk);
+                    if (buf == null) break;
+                    Buffer.BlockCopy(buf, 0, result, (int)outPos, buf.Length);
+                    outPos += buf.Length;
 
                     var next = ReadFatEntry(cluster);
-                    if (next >= 0xFFFFFFF8 || next < 2) break;
-                    cluster = next;
+                    if (next >= 0xFFFFFFF8) break;
+                    // A deleted or NoFatChain file has no chain: go on with the next cluster in sequence
+                    cluster = (next == 0 || next == cluster) ? cluster + 1 : next;
                 }
 
                 if (outPos <= 0) return null;
@@ -310,16 +309,15 @@ namespace QuaroTia.Core.Services
                 {
                     long remaining = toRead - outPos;
                     long chunk = Math.Min(_bytesPerCluster, remaining);
-                    SeekToCluster(cluster);
-                    var buf = new byte[chunk];
-                    ReadFile(_hDisk, buf, (uint)chunk, out var read, IntPtr.Zero);
-                    if (read == 0) break;
-                    Buffer.BlockCopy(buf, 0, result, (int)outPos, (int)read);
-                    outPos += read;
+                    var buf = FAT32Parser.ReadRawBytes(_hDisk, ClusterOffset(cluster), (uint)chunk);
+                    if (buf == null) break;
+                    Buffer.BlockCopy(buf, 0, result, (int)outPos, buf.Length);
+                    outPos += buf.Length;
 
                     var next = ReadFatEntry(cluster);
-                    if (next >= 0xFFFFFFF8 || next < 2) break;
-                    cluster = next;
+                    if (next >= 0xFFFFFFF8) break;
+                    // A deleted or NoFatChain file has no chain: go on with the next cluster in sequence
+                    cluster = (next == 0 || next == cluster) ? cluster + 1 : next;
                 }
 
                 if (outPos <= 0) return null;
@@ -413,18 +411,15 @@ namespace QuaroTia.Core.Services
         private uint ReadFatEntry(uint cluster)
         {
             var offset = (long)_fatOffset * _bytesPerSector + cluster * 4L;
-            var buf = new byte[4];
-            SeekRaw(offset);
-            ReadFile(_hDisk, buf, 4, out var r, IntPtr.Zero);
-            if (r < 4) return uint.MaxValue;
+            var buf = FAT32Parser.ReadRawBytes(_hDisk, offset, 4);
+            if (buf == null) return uint.MaxValue;
             return BitConverter.ToUInt32(buf, 0);
         }
 
-        private void SeekToCluster(uint cluster)
-        {
-            var offset = (long)_clusterHeapOffset * _bytesPerSector + ((long)(cluster - 2)) * _bytesPerCluster;
-            SeekRaw(offset);
-        }
+        private void SeekToCluster(uint cluster) => SeekRaw(ClusterOffset(cluster));
+
+        private long ClusterOffset(uint cluster) =>
+            (long)_clusterHeapOffset * _bytesPerSector + ((long)(cluster - 2)) * _bytesPerCluster;
 
         private void SeekRaw(long offset) => SetFilePointerEx(_hDisk, offset, out _, 0);
 
