@@ -11,12 +11,8 @@ namespace QuaroTia.Core.Services
 {
     public class FAT1216Parser : IDisposable
     {
-        // Volume access goes through FAT32Parser's kernel32 calls and aligned reads
-
-        private const byte ATTR_DIRECTORY = 0x10;
-        private const byte ATTR_VOLUME_ID = 0x08;
-        private const byte ATTR_LFN = 0x0F;
-        private const byte DELETED_MARKER = 0xE5;
+        // Volume access goes through FAT32Parser's kernel32 calls and aligned reads;
+        // directory entries are read with its attribute and deleted-marker constants
 
         // FAT entries are kept on the FAT32 scale: end-of-chain is 0x0FFFFFF8 and above
         private const uint END_OF_CHAIN = 0x0FFFFFF8;

@@ -41,12 +41,12 @@ namespace QuaroTia.Core.Services
         internal static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
         // FAT directory entry attributes
-        private const byte ATTR_DIRECTORY = 0x10;
-        private const byte ATTR_VOLUME_ID = 0x08;
-        private const byte ATTR_LFN = 0x0F;
+        internal const byte ATTR_DIRECTORY = 0x10;
+        internal const byte ATTR_VOLUME_ID = 0x08;
+        internal const byte ATTR_LFN = 0x0F;
 
         // First char of a deleted entry
-        private const byte DELETED_MARKER = 0xE5;
+        internal const byte DELETED_MARKER = 0xE5;
 
         // ══════════════════════════════════════════════════════════════════
         // State
