@@ -55,7 +55,7 @@ namespace QuaroTia.Core.Tests
             var photo = previews.GetPreview(new PreviewRequest
             { Path = found.FullPath, Name = found.Name, Type = "Photo", Size = found.Size, FirstCluster = found.FirstCluster }, parser);
             Assert.Equal(PreviewStatus.Available, photo.Status);
-            Assert.Equal(_image.Photo, photo.ImageData.Take(_image.Photo.Length));
+            Assert.Equal(_image.Photo, photo.ImageData);
 
             Assert.Equal(PreviewStatus.IsAudio, previews.GetPreview(new PreviewRequest { Path = "a.mp3", Name = "a.mp3", Type = "Audio", Size = 10 }).Status);
             Assert.Equal(PreviewStatus.TooLarge, previews.GetPreview(new PreviewRequest { Path = "b.jpg", Name = "b.jpg", Type = "Photo", Size = 21L << 20 }).Status);

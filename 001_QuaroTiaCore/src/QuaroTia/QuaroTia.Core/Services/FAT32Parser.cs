@@ -561,10 +561,11 @@ namespace QuaroTia.Core.Services
             return (int)(found * 100 / expect);
         }
 
-        // ── Preview: loads the first N bytes from a cluster chain ────────
+        // ── Preview: loads the first N bytes (at most the file) from a cluster chain ────────
         public byte[] PreviewFile(uint firstCluster, uint fileSize, int maxBytes = 8192)
         {
             if (!_isValid || firstCluster < 2) return null;
+            if (fileSize > 0) maxBytes = (int)Math.Min(maxBytes, fileSize);
 
             try
             {
