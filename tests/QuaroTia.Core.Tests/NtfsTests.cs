@@ -40,6 +40,7 @@ namespace QuaroTia.Core.Tests
             Assert.Equal(("Gone", "Folder"), (gone.Name, gone.Type));
             Assert.EndsWith("]Photos\\Gone", gone.FullPath);
             var files = new List<RecoverableFile>();
+            using var previews = new PreviewService();
             foreach (var p in photos)
             {
                 var r = Assert.Single(found, f => f.Name == p.Key);
@@ -47,6 +48,7 @@ namespace QuaroTia.Core.Tests
                 Assert.Equal(p.Value.Length, r.Size);
                 Assert.Equal("Photo", r.Type);
                 Assert.True(r.IsDeleted);
+                Assert.Equal(PreviewStatus.NoDirectAccess, previews.GetPreview(new PreviewRequest { Path = r.FullPath, Name = r.Name, Type = r.Type, Size = r.Size }).Status);
                 files.Add(new RecoverableFile { Name = r.Name, SourcePath = r.FullPath, Size = r.Size, DriveLetter = "N" });
             }
 

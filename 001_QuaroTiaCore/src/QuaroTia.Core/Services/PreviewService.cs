@@ -35,7 +35,7 @@ namespace QuaroTia.Core.Services
             {
                 if (req.Path.StartsWith("[DELETED FOLDER]"))
                     return new PreviewResult { Status = PreviewStatus.IsFolder, StatusMessage = "Folder — no preview" };
-                if (req.Path.StartsWith("[NTFS $MFT]") || req.Path.StartsWith("[USN Journal]"))
+                if (req.Path.StartsWith("[NTFS $MFT:") || req.Path.StartsWith("[USN Journal]"))
                     return new PreviewResult { Status = PreviewStatus.NoDirectAccess, StatusMessage = "Deleted file — preview requires recovery first" };
             }
 
