@@ -77,7 +77,7 @@ namespace QuaroTia.Core.Services
                     {
                         int toRead = (int)Math.Min(prefixSize, fs.Length);
                         videoBytes = new byte[toRead];
-                        fs.Read(videoBytes, 0, toRead);
+                        fs.ReadExactly(videoBytes, 0, toRead);
                     }
                 }
 
