@@ -40,8 +40,10 @@ namespace QuaroTia.Core.Services
             bool isExFAT = fsType.Equals("exFAT", StringComparison.OrdinalIgnoreCase);
             bool isFAT32 = fsType.Equals("FAT32", StringComparison.OrdinalIgnoreCase) || 
                           (fsType.StartsWith("FAT", StringComparison.OrdinalIgnoreCase) && !isExFAT);
+            // Windows names FAT12 and FAT16 volumes "FAT"
             bool isFAT1216 = fsType.Equals("FAT16", StringComparison.OrdinalIgnoreCase) ||
-                            fsType.Equals("FAT12", StringComparison.OrdinalIgnoreCase);
+                            fsType.Equals("FAT12", StringComparison.OrdinalIgnoreCase) ||
+                            fsType.Equals("FAT", StringComparison.OrdinalIgnoreCase);
 
             // If it's FAT type, double-check
             if (!isFAT32 && !isFAT1216 && !isNTFS && !isExFAT && fsType.StartsWith("FAT", StringComparison.OrdinalIgnoreCase))

@@ -56,10 +56,13 @@ namespace QuaroTia.Core.Services
                             || (fs.StartsWith("FAT", StringComparison.OrdinalIgnoreCase)
                                 && !fs.Equals("exFAT", StringComparison.OrdinalIgnoreCase)
                                 && !fs.Equals("FAT16", StringComparison.OrdinalIgnoreCase)
-                                && !fs.Equals("FAT12", StringComparison.OrdinalIgnoreCase));
+                                && !fs.Equals("FAT12", StringComparison.OrdinalIgnoreCase)
+                                && !fs.Equals("FAT", StringComparison.OrdinalIgnoreCase));
                 bool isExFAT = fs.Equals("exFAT", StringComparison.OrdinalIgnoreCase);
+                // Windows names FAT12 and FAT16 volumes "FAT"
                 bool isFAT1216 = fs.Equals("FAT16", StringComparison.OrdinalIgnoreCase)
-                              || fs.Equals("FAT12", StringComparison.OrdinalIgnoreCase);
+                              || fs.Equals("FAT12", StringComparison.OrdinalIgnoreCase)
+                              || fs.Equals("FAT", StringComparison.OrdinalIgnoreCase);
 
                 bool hasFAT32Clusters = group.Any(f => f.FirstCluster != 0 && isFAT32);
                 bool hasExFATClusters = group.Any(f => f.FirstCluster != 0 && isExFAT);
@@ -322,7 +325,8 @@ namespace QuaroTia.Core.Services
             }
 
             if (fs.Equals("FAT16", StringComparison.OrdinalIgnoreCase)
-                || fs.Equals("FAT12", StringComparison.OrdinalIgnoreCase))
+                || fs.Equals("FAT12", StringComparison.OrdinalIgnoreCase)
+                || fs.Equals("FAT", StringComparison.OrdinalIgnoreCase))
             {
                 using (var parser = new FAT1216Parser())
                     if (parser.Open(driveLetter))

@@ -58,8 +58,10 @@ namespace QuaroTia.Core.Services
             bool isExFAT = fsType.Equals("exFAT", StringComparison.OrdinalIgnoreCase);
             bool isFAT32 = fsType.Equals("FAT32", StringComparison.OrdinalIgnoreCase) ||
                           (fsType.StartsWith("FAT", StringComparison.OrdinalIgnoreCase) && !isExFAT);
+            // Windows names FAT12 and FAT16 volumes "FAT"
             bool isFAT1216 = fsType.Equals("FAT16", StringComparison.OrdinalIgnoreCase) ||
-                            fsType.Equals("FAT12", StringComparison.OrdinalIgnoreCase);
+                            fsType.Equals("FAT12", StringComparison.OrdinalIgnoreCase) ||
+                            fsType.Equals("FAT", StringComparison.OrdinalIgnoreCase);
 
             var results = new List<ScanResult>(8192);
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
