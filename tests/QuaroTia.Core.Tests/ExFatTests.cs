@@ -29,6 +29,8 @@ namespace QuaroTia.Core.Tests
                 {
                     string folder = Path.Combine(mount, "DCIM", "2024");
                     Directory.CreateDirectory(folder);
+                    // Empty files first: the folder grows into a second cluster with no FAT chain (NoFatChain)
+                    for (int i = 0; i < 60; i++) File.WriteAllBytes(Path.Combine(folder, $"frame_{i:D2}.jpg"), new byte[0]);
                     foreach (var m in media) File.WriteAllBytes(Path.Combine(folder, m.Key), m.Value);
                     Volumes.Run("sync");
                     foreach (var m in media) File.Delete(Path.Combine(folder, m.Key));

@@ -107,11 +107,12 @@ namespace QuaroTia.Core.Services
         // Walk a directory cluster chain, parse entries
         private void WalkDirectory(uint dirCluster, string folderPath, string root,
             string driveLetter, List<ScanResult> results, bool deletedOnly,
-            int depth, IProgress<ScanProgressInfo> progress, CancellationToken ct)
+            int depth, IProgress<ScanProgressInfo> progress, CancellationToken ct,
+            long dirLength = 16 * 1024 * 1024, bool noFatChain = false)
         {
             if (ct.IsCancellationRequested || depth > 32 || dirCluster < 2) return;
 
-            var data = ReadClusterChain(dirCluster, 16 * 1024 * 1024);
+            var data = ReadClusterChain(dirCluster, (int)Math.Min(dirLength, 16 * 1024 * 1024), noFatChain);
             if (data == null || data.Length == 0) return;
 
             int pos = 0;
@@ -138,7 +139,7 @@ namespace QuaroTia.Core.Services
                         {
                             var sub = folderPath.TrimEnd('\\') + "\\" + e.Name + "\\";
                             WalkDirectory(e.FirstCluster, sub, root, driveLetter, results,
-                                true, depth + 1, progress, ct);
+                                true, depth + 1, progress, ct, e.DataLength, e.NoFatChain);
                         }
                         pos += setLen5;
                     }
@@ -160,7 +161,7 @@ namespace QuaroTia.Core.Services
                     // Recurse into subdirectory
                     var sub = folderPath.TrimEnd('\\') + "\\" + entry.Name + "\\";
                     WalkDirectory(entry.FirstCluster, sub, root, driveLetter, results,
-                        false, depth + 1, progress, ct);
+                        false, depth + 1, progress, ct, entry.DataLength, entry.NoFatChain);
                 }
                 else if (!isDir)
                 {
@@ -244,6 +245,7 @@ namespace QuaroTia.Core.Services
                 Attributes = attributes,
                 FirstCluster = startCluster,
                 DataLength = dataLen,
+                NoFatChain = (data[o + 1] & 0x02) != 0,
                 ModifiedTime = modified
             };
         }
@@ -329,8 +331,8 @@ namespace QuaroTia.Core.Services
             catch { return null; }
         }
 
-        // Read a cluster chain into a byte array
-        private byte[] ReadClusterChain(uint startCluster, int maxBytes)
+        // Read a cluster chain into a byte array; a NoFatChain directory's clusters follow one another
+        private byte[] ReadClusterChain(uint startCluster, int maxBytes, bool noFatChain)
         {
             if (startCluster < 2) return null;
             var buffer = new System.Collections.Generic.List<byte[]>();
@@ -360,7 +362,7 @@ namespace QuaroTia.Core.Services
                 total += read;
                 if (total >= maxBytes) break;
 
-                var next = ReadFatEntry(cluster);
+                var next = noFatChain ? cluster + 1 : ReadFatEntry(cluster);
                 if (next >= 0xFFFFFFF8 || next < 2) break;
                 cluster = next;
             }
@@ -473,6 +475,7 @@ namespace QuaroTia.Core.Services
             public ushort Attributes;
             public uint FirstCluster;
             public long DataLength;
+            public bool NoFatChain;
             public DateTime ModifiedTime;
         }
     }
