@@ -83,7 +83,8 @@ namespace QuaroTia.UI
                     // Handle existing file
                     if (File.Exists(destPath))
                     {
-                        if (progressWin.RememberedChoice == OverwriteChoice.OverwriteAll) { overwritten++; }
+                        // RecoveryService saves beside an existing file, so an overwrite removes it first
+                        if (progressWin.RememberedChoice == OverwriteChoice.OverwriteAll) { overwritten++; File.Delete(destPath); }
                         else if (progressWin.RememberedChoice == OverwriteChoice.SkipAll) { skipped++; continue; }
                         else
                         {
@@ -103,6 +104,7 @@ namespace QuaroTia.UI
                             {
                                 if (choice == OverwriteChoice.OverwriteAll) progressWin.RememberedChoice = OverwriteChoice.OverwriteAll;
                                 overwritten++;
+                                File.Delete(destPath);
                             }
                         }
                     }
