@@ -360,7 +360,11 @@ namespace QuaroTia.UI
                 try
                 {
                     var req = new PreviewRequest { Path = file.Path, Name = file.Name, Type = "Photo", Size = file.Size };
-                    var res = await Task.Run(() => _previewService.GetPreview(req, null));
+                    // A deleted file on a FAT or exFAT volume is read from its clusters by the matching parser
+                    var res = file.FirstCluster > 0
+                        ? new PreviewResult { Status = PreviewStatus.Available, ImageData = await Task.Run(() =>
+                            _recoveryService.PreviewDeletedFile(file.DriveLetter, file.FirstCluster, (uint)file.Size, 20 * 1024 * 1024)) }
+                        : await Task.Run(() => _previewService.GetPreview(req, null));
 
                     if (res.Status == PreviewStatus.Available && res.ImageData != null)
                     {
