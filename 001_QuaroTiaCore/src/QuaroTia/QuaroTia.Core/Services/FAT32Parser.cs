@@ -672,9 +672,9 @@ namespace QuaroTia.Core.Services
         private static uint ReadFirstClusterRaw(byte[] d, int offset)
         {
             // Read raw 16-bit high and low without stripping 0xE5
-            ushort hi = BitConverter.ToUInt16(d, offset + 26);
-            uint lo = BitConverter.ToUInt16(d, offset + 20);
-            return hi | (lo << 16);
+            ushort lo = BitConverter.ToUInt16(d, offset + 26);
+            uint hi = BitConverter.ToUInt16(d, offset + 20);
+            return lo | (hi << 16);
         }
 
         private static string GetShortName(byte[] dirData, int offset)
