@@ -110,22 +110,20 @@ namespace QuaroTia.Core.Services
                 if (totalSize == 0) return found;
 
                 int chunkSize = 64 * 1024 * 1024; // 64MB buffer
-                byte[] outLog = new byte[chunkSize];
+                byte[] buffer = new byte[chunkSize];
 
                 long totalRead = 0;
                 int fileCounter = 0;
 
                 while (totalRead < totalSize && !ct.IsCancellationRequested)
                 {
-                    uint hi;
-                    long hiOut;
-                    SetFilePointerEx(hDisk, totalRead, out hiOut, 0);
+                    SetFilePointerEx(hDisk, totalRead, out _, 0);
 
                     // Always read full chunkSize (UnbufferedIO requires multiples of 512)
-                    ReadFile(hDisk, outLog, (uint)outLog.Length, out hi, IntPtr.Zero);
-                    if (hi == 0) break;
+                    ReadFile(hDisk, buffer, (uint)buffer.Length, out uint bytesRead, IntPtr.Zero);
+                    if (bytesRead == 0) break;
 
-                    int sectorsInChunk = (int)(hi / SECTOR_SIZE);
+                    int sectorsInChunk = (int)(bytesRead / SECTOR_SIZE);
 
                     for (int i = 0; i < sectorsInChunk * SECTOR_SIZE; i += SECTOR_SIZE)
                     {
@@ -135,12 +133,12 @@ namespace QuaroTia.Core.Services
                         foreach (var sig in Signatures)
                         {
                             int startPos = i + sig.HeaderOffset;
-                            if (MatchesAt(outLog, startPos, sig.Header))
+                            if (MatchesAt(buffer, startPos, sig.Header))
                             {
                                 // RIFF-based formats: verify subtype at +8
-                                if (sig.Extension == "AVI" && !MatchesAt(outLog, i + 8, new byte[] { 0x41, 0x56, 0x49, 0x20 })) continue;
-                                if (sig.Extension == "WAV" && !MatchesAt(outLog, i + 8, new byte[] { 0x57, 0x41, 0x56, 0x45 })) continue;
-                                if (sig.Extension == "WEBP" && !MatchesAt(outLog, i + 8, new byte[] { 0x57, 0x45, 0x42, 0x50 })) continue;
+                                if (sig.Extension == "AVI" && !MatchesAt(buffer, i + 8, new byte[] { 0x41, 0x56, 0x49, 0x20 })) continue;
+                                if (sig.Extension == "WAV" && !MatchesAt(buffer, i + 8, new byte[] { 0x57, 0x41, 0x56, 0x45 })) continue;
+                                if (sig.Extension == "WEBP" && !MatchesAt(buffer, i + 8, new byte[] { 0x57, 0x45, 0x42, 0x50 })) continue;
 
                                 long fileOffset = totalRead + i;
 
@@ -180,7 +178,7 @@ namespace QuaroTia.Core.Services
 
                     if (ct.IsCancellationRequested) break;
 
-                    totalRead += hi;
+                    totalRead += bytesRead;
                     int percent = (int)Math.Min(99L, totalRead * 99L / totalSize);
                     Report(progress, percent, $"Carving… {totalRead / (1024.0 * 1024 * 1024):F1} GB scanned",
                         null, found.Count);
@@ -221,8 +219,7 @@ namespace QuaroTia.Core.Services
 
                 long safeSize = Math.Min(fileSize, 500L * 1024 * 1024); // Max 500MB extraction
                 
-                long outLo;
-                SetFilePointerEx(hVol, alignedOffset, out outLo, 0);
+                SetFilePointerEx(hVol, alignedOffset, out _, 0);
 
                 using (var result = new MemoryStream())
                 {
@@ -232,15 +229,14 @@ namespace QuaroTia.Core.Services
 
                     while (totalRead < safeSize)
                     {
-                        uint hiRD;
                         long readTo = Math.Min(buf.Length, safeSize - totalRead + (firstRead ? lead : 0));
                         // Unbuffered reads must be whole sectors
                         readTo = Math.Min(buf.Length, (readTo + SECTOR_SIZE - 1) / SECTOR_SIZE * SECTOR_SIZE);
-                        if (!ReadFile(hVol, buf, (uint)readTo, out hiRD, IntPtr.Zero) || hiRD == 0)
+                        if (!ReadFile(hVol, buf, (uint)readTo, out uint bytesRead, IntPtr.Zero) || bytesRead == 0)
                             break;
 
                         int startIdx = firstRead ? (int)lead : 0;
-                        int count = (int)Math.Min((long)hiRD - startIdx, safeSize - totalRead);
+                        int count = (int)Math.Min((long)bytesRead - startIdx, safeSize - totalRead);
                         if (count <= 0) break;
 
                         result.Write(buf, startIdx, count);
@@ -289,13 +285,11 @@ namespace QuaroTia.Core.Services
 
                 while (totalRead < totalSize && !ct.IsCancellationRequested)
                 {
-                    uint hi;
-                    long hiOut;
-                    SetFilePointerEx(hDisk, totalRead, out hiOut, 0);
-                    ReadFile(hDisk, buffer, (uint)chunkSize, out hi, IntPtr.Zero);
-                    if (hi == 0) break;
+                    SetFilePointerEx(hDisk, totalRead, out _, 0);
+                    ReadFile(hDisk, buffer, (uint)chunkSize, out uint bytesRead, IntPtr.Zero);
+                    if (bytesRead == 0) break;
 
-                    int sectorsInChunk = (int)hi / SECTOR_SIZE;
+                    int sectorsInChunk = (int)bytesRead / SECTOR_SIZE;
 
                     for (int sector = 0; sector < sectorsInChunk * SECTOR_SIZE; sector += SECTOR_SIZE)
                     {
@@ -317,12 +311,12 @@ namespace QuaroTia.Core.Services
                                 string saved = CarveAndSave(hDisk, startByte, sig, destinationFolder, ++fileCounter, ct);
                                 if (saved == null) break;
 
-                                long fi = new System.IO.FileInfo(saved).Length;
+                                long savedLength = new System.IO.FileInfo(saved).Length;
                                 var result = new ScanResult
                                 {
                                     Name = System.IO.Path.GetFileName(saved),
                                     Type = sig.MediaType,
-                                    Size = fi,
+                                    Size = savedLength,
                                     FullPath = saved,
                                     LastModified = DateTime.Now,
                                     IsDeleted = true,
@@ -348,7 +342,7 @@ namespace QuaroTia.Core.Services
 
                     if (ct.IsCancellationRequested) break;
 
-                    totalRead += hi;
+                    totalRead += bytesRead;
                     int percent = (int)Math.Min(99L, totalRead * 99L / (long)totalSize);
                     Report(progress, percent, $"Carving… {totalRead / (1024.0 * 1024 * 1024):F1} GB scanned",
                         null, found.Count);
@@ -375,19 +369,17 @@ namespace QuaroTia.Core.Services
             long scanned = 0;
 
             long alignedPos = (startByte / SECTOR_SIZE) * SECTOR_SIZE;
-            long outPos2;
-            SetFilePointerEx(hDisk, alignedPos, out outPos2, 0);
+            SetFilePointerEx(hDisk, alignedPos, out _, 0);
 
             while (scanned < searchLimit && !ct.IsCancellationRequested)
             {
-                uint hiR;
-                ReadFile(hDisk, win, (uint)windowSize, out hiR, IntPtr.Zero);
-                if (hiR == 0) break;
+                ReadFile(hDisk, win, (uint)windowSize, out uint bytesRead, IntPtr.Zero);
+                if (bytesRead == 0) break;
 
-                int fooPos = FindBytes(win, 0, (int)hiR, sig.Footer);
+                int fooPos = FindBytes(win, 0, (int)bytesRead, sig.Footer);
                 if (fooPos >= 0) return scanned + fooPos + sig.Footer.Length;
 
-                scanned += hiR;
+                scanned += bytesRead;
             }
             return Math.Min(sig.MaxSize, scanned);
         }
@@ -409,8 +401,7 @@ namespace QuaroTia.Core.Services
                 byte[] buf = new byte[win];
                 long written = 0;
 
-                long outPos3;
-                SetFilePointerEx(hDisk, aligned, out outPos3, 0);
+                SetFilePointerEx(hDisk, aligned, out _, 0);
 
                 using (var fs = new System.IO.FileStream(dest, System.IO.FileMode.Create,
                     System.IO.FileAccess.Write, System.IO.FileShare.None, 65536))
@@ -418,12 +409,11 @@ namespace QuaroTia.Core.Services
                     bool first = true;
                     while (written < sig.MaxSize && !ct.IsCancellationRequested)
                     {
-                        uint hiR;
-                        ReadFile(hDisk, buf, (uint)win, out hiR, IntPtr.Zero);
-                        if (hiR == 0) break;
+                        ReadFile(hDisk, buf, (uint)win, out uint bytesRead, IntPtr.Zero);
+                        if (bytesRead == 0) break;
 
                         int start = first ? lead : 0;
-                        int count = (int)hiR - start;
+                        int count = (int)bytesRead - start;
                         if (count <= 0) break;
                         first = false;
 
