@@ -263,8 +263,8 @@ namespace QuaroTia.UI
             // ── One clean rebuild for filter/indexing data (background thread) ────
             SetStatus("Building file index…");
             // Build folder index on a background thread from a snapshot of _allFiles
-            var snap2 = _allFiles.ToList();
-            await System.Threading.Tasks.Task.Run(() => RebuildFolderIndex(snap2));
+            var snapshot = _allFiles.ToList();
+            await System.Threading.Tasks.Task.Run(() => RebuildFolderIndex(snapshot));
             RebuildIndexes();
             foreach (var f in _allFiles) f.IsSelected = false;
             _currentView = view;

@@ -130,18 +130,18 @@ namespace QuaroTia.Core.Services
                 // deletedOnly mode: in-use entries are only followed into subdirectories
                 if (deletedOnly && isInUse)
                 {
-                    byte secondary5 = data[pos + 1];
-                    int setLen5 = (1 + (int)secondary5) * 32;
-                    if (pos + setLen5 <= data.Length)
+                    byte dirSecondary = data[pos + 1];
+                    int dirSetLen = (1 + (int)dirSecondary) * 32;
+                    if (pos + dirSetLen <= data.Length)
                     {
-                        var e = ParseEntrySet(data, pos, secondary5, false);
+                        var e = ParseEntrySet(data, pos, dirSecondary, false);
                         if (e != null && (e.Attributes & 0x10) != 0 && e.FirstCluster >= 2)
                         {
                             var sub = folderPath.TrimEnd('\\') + "\\" + e.Name + "\\";
                             WalkDirectory(e.FirstCluster, sub, root, driveLetter, results,
                                 true, depth + 1, progress, ct, e.DataLength, e.NoFatChain);
                         }
-                        pos += setLen5;
+                        pos += dirSetLen;
                     }
                     else pos += 32;
                     continue;
