@@ -10,24 +10,24 @@ namespace QuaroTia.Core.Services
     public sealed class ExFATParser : IDisposable
     {
         private bool _open;
-        private nint _hDisk = INVALID_HANDLE;
+        private IntPtr _hDisk = INVALID_HANDLE;
         private ulong _fatOffset;
         private ulong _clusterHeapOffset;
         private uint _clusterCount;
         private uint _rootDirCluster;
         private uint _bytesPerSector;
         private uint _bytesPerCluster;
-        private static readonly nint INVALID_HANDLE = new IntPtr(-1);
+        private static readonly IntPtr INVALID_HANDLE = new IntPtr(-1);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern nint CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode,
-            nint lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, nint hTemplateFile);
+        static extern IntPtr CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode,
+            IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool ReadFile(nint hFile, byte[] lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, nint lpOverlapped);
+        static extern bool ReadFile(IntPtr hFile, byte[] lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, IntPtr lpOverlapped);
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool SetFilePointerEx(nint hFile, long liDistanceToMove, out long lpNewFilePointer, uint dwMoveMethod);
+        static extern bool SetFilePointerEx(IntPtr hFile, long liDistanceToMove, out long lpNewFilePointer, uint dwMoveMethod);
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool CloseHandle(nint hObject);
+        static extern bool CloseHandle(IntPtr hObject);
         const uint GENERIC_READ = 0x80000000, FILE_SHARE_READ = 1, FILE_SHARE_WRITE = 2;
         const uint OPEN_EXISTING = 3, FILE_FLAG_NO_BUFFERING = 0x20000000;
 
@@ -177,7 +177,7 @@ namespace QuaroTia.Core.Services
                             Type = ft,
                             Size = entry.DataLength,
                             FullPath = prefix + folderPath + entry.Name,
-                            FolderPath = isDeleted ? folderPath.TrimEnd('\\') : folderPath.TrimEnd('\\'),
+                            FolderPath = folderPath.TrimEnd('\\'),
                             LastModified = entry.ModifiedTime,
                             IsDeleted = isDeleted,
                             IsDirectory = false,

@@ -343,7 +343,7 @@ namespace QuaroTia.Core.Services
                     if (ct.IsCancellationRequested) break;
 
                     totalRead += bytesRead;
-                    int percent = (int)Math.Min(99L, totalRead * 99L / (long)totalSize);
+                    int percent = (int)Math.Min(99L, totalRead * 99L / totalSize);
                     Report(progress, percent, $"Carving… {totalRead / (1024.0 * 1024 * 1024):F1} GB scanned",
                         null, found.Count);
                 }

@@ -128,7 +128,7 @@ namespace QuaroTia.Core.Services
                 _bpb.SectorsPerFAT32 = BitConverter.ToUInt32(bootSector, 36);
                 _bpb.RootCluster = BitConverter.ToUInt32(bootSector, 44);
 
-                _rootCluster = (uint)(_bpb.RootCluster > 0 ? _bpb.RootCluster : 2);
+                _rootCluster = _bpb.RootCluster > 0 ? _bpb.RootCluster : 2;
                 _bytesPerCluster = (uint)_bpb.BytesPerSector * _bpb.SectorsPerCluster;
                 _sectorsPerFAT = _bpb.SectorsPerFAT32;
 

@@ -1,6 +1,0 @@
-namespace QuaroTia.Core
-{
-    public class Class1
-    {
-    }
-}
