@@ -135,7 +135,7 @@ namespace QuaroTia.Core.Services
                     if (pos + dirSetLen <= data.Length)
                     {
                         var e = ParseEntrySet(data, pos, dirSecondary, false);
-                        if (e != null && (e.Attributes & 0x10) != 0 && e.FirstCluster >= 2)
+                        if (e != null && ((FileAttributes)e.Attributes & FileAttributes.Directory) != 0 && e.FirstCluster >= 2)
                         {
                             var sub = folderPath.TrimEnd('\\') + "\\" + e.Name + "\\";
                             WalkDirectory(e.FirstCluster, sub, root, driveLetter, results,
@@ -154,7 +154,7 @@ namespace QuaroTia.Core.Services
                 var entry = ParseEntrySet(data, pos, secondary, isDeleted);
                 if (entry == null) { pos += setLen; continue; }
 
-                bool isDir = (entry.Attributes & 0x10) != 0;
+                bool isDir = ((FileAttributes)entry.Attributes & FileAttributes.Directory) != 0;
 
                 if (isDir && isInUse && !deletedOnly)
                 {
